@@ -46,7 +46,7 @@ namespace PeldeVo.Core
         {
             return string.Format(
                 "exe={0} size={1} sha256={2}{3} sig={4} sigValid={5} domain={6}"
-                + " authenticode=0x{7:X8}{8}{9} infectorMarker={10} result={11}",
+                + " authenticode=0x{7:X8}{8} infectorMarker={11}{9}{10} result={12}",
                 ExePath,
                 Size,
                 Sha256 == null ? "<none>" : Sha256.Substring(0, Math.Min(16, Sha256.Length)),

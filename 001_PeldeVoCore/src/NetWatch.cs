@@ -449,11 +449,13 @@ namespace PeldeVo.Core
                         {
                             Title = trimmed.TrimStart('#', ' ').Trim()
                         };
-                        string[] parts = current.Title.Split(new[] { ' ', '-' }, StringSplitOptions.RemoveEmptyEntries);
+                        // " - " separates the fields of "[1.4.2] - 2026-10-20"; the '-' inside a
+                        // date is kept, and "(2026-11-13)" loses its parentheses below.
+                        string[] parts = current.Title.Split(new[] { " - ", " " }, StringSplitOptions.RemoveEmptyEntries);
                         // Brackets and a lowercase 'v' are stripped from both ends, so "## v1.4.2
                         // ..." gives Version "1.4.2".
                         if (parts.Length > 0) current.Version = parts[0].Trim('[', ']', 'v');
-                        if (parts.Length > 1) current.Date = parts[1];
+                        if (parts.Length > 1) current.Date = parts[1].Trim('(', ')');
                     }
                     else if (current != null)
                     {
