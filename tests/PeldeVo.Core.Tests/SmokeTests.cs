@@ -1,4 +1,6 @@
+using System.IO;
 using PeldeVo.Core;
+using PeldeVo.Publish;
 using Xunit;
 
 namespace PeldeVo.Core.Tests
@@ -6,9 +8,11 @@ namespace PeldeVo.Core.Tests
     public class SmokeTests
     {
         [Fact]
-        public void Works()
+        public void SignedBytesVerify()
         {
-            Assert.Equal("-startgame", GameLauncher.BuildArgs(null, null, null, null, false));
+            byte[] data = { 1, 2, 3 };
+            SignatureVerifier.VerifyDetached(data, Publisher.SignBytes(RsaKeyDomain.Lines, data), RsaKeyDomain.Lines);
+            Assert.ThrowsAny<System.Exception>(() => SignatureVerifier.VerifyDetached(data, Publisher.SignBytes(RsaKeyDomain.Update, data), RsaKeyDomain.Lines));
         }
     }
 }
