@@ -98,8 +98,11 @@ namespace PeldeVo.Core
                     if (entry.Process == null) continue;
                     if (!entry.IsRunning)
                     {
+                        // A game that exits right after its connection was cut counts as a drop too.
+                        bool kicked = entry.Connected && NoteDrop(entry, now);
                         ReleaseGame(entry);
-                        MarkEnded(entry, "遊戲已結束", now);
+                        if (kicked) StopKicked(entry);
+                        else MarkEnded(entry, "遊戲已結束", now);
                         continue;
                     }
                     bool mayEndThis = autoKick && mayEnd && (whitelist == null || !whitelist.Contains(entry.ProcessId));
@@ -146,22 +149,11 @@ namespace PeldeVo.Core
                 entry.Connected = false;
                 entry.DisconnectedSinceUtc = now;
                 entry.StatusText = "連線中斷";
-                // A connection lost soon after it was made, again and again, is the server
-                // letting another login take this account: stop, so two launchers never kick
-                // each other in turn.
-                if ((now - entry.ConnectedSinceUtc).TotalSeconds < NetWatch.KickMaxConnectedSeconds)
+                if (NoteDrop(entry, now))
                 {
-                    entry.QuickDropsUtc.Add(now);
-                    entry.QuickDropsUtc.RemoveAll(t => (now - t).TotalSeconds > NetWatch.KickWindowSeconds);
-                    if (entry.QuickDropsUtc.Count >= NetWatch.KickCount)
-                    {
-                        entry.QuickDropsUtc.Clear();
-                        entry.Wanted = false;
-                        if (mayEnd) EndGame(entry);
-                        entry.State = AccountProcessState.Stopped;
-                        entry.StatusText = "帳號已在其他地方登入（頂號），已停止自動重連";
-                        return true;
-                    }
+                    if (mayEnd) EndGame(entry);
+                    StopKicked(entry);
+                    return true;
                 }
             }
             if (!mayEnd) return false;
@@ -251,6 +243,29 @@ namespace PeldeVo.Core
             entry.HungSinceUtc = DateTime.MinValue;
             entry.State = AccountProcessState.Launched;
             entry.StatusText = "已啟動，等待連線";
+        }
+
+        /// <summary>
+        /// Records a lost connection. A connection lost soon after it was made, NetWatch.KickCount
+        /// times within NetWatch.KickWindowSeconds, is another login taking this account (頂號):
+        /// returns true then.
+        /// </summary>
+        private static bool NoteDrop(AccountProcessEntry entry, DateTime now)
+        {
+            if ((now - entry.ConnectedSinceUtc).TotalSeconds >= NetWatch.KickMaxConnectedSeconds) return false;
+            entry.QuickDropsUtc.Add(now);
+            entry.QuickDropsUtc.RemoveAll(t => (now - t).TotalSeconds > NetWatch.KickWindowSeconds);
+            if (entry.QuickDropsUtc.Count < NetWatch.KickCount) return false;
+            entry.QuickDropsUtc.Clear();
+            return true;
+        }
+
+        /// <summary>Stops the slot for good, so two launchers never kick each other in turn.</summary>
+        private static void StopKicked(AccountProcessEntry entry)
+        {
+            entry.Wanted = false;
+            entry.State = AccountProcessState.Stopped;
+            entry.StatusText = "帳號已在其他地方登入（頂號），已停止自動重連";
         }
 
         /// <summary>
