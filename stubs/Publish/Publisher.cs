@@ -1,6 +1,7 @@
 // Stand-in for the publisher's signing tool: the publisher's private keys cannot be had, so this
 // signs with the project's own key pairs in stubs/keys, whose public halves SignatureVerifier pins.
 using System;
+using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using PeldeVo.Core;
@@ -23,7 +24,15 @@ namespace PeldeVo.Publish
                     Console.WriteLine(Sign(domain, args[2]));
                     return 0;
                 }
+                if (args.Length == 4 && args[0] == "publish")
+                {
+                    UpdateManifest manifest = Publish(args[1], args[2], args[3]);
+                    Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0}: {1} files in {2} parts",
+                        Path.Combine(args[2], UpdateManifest.DefaultFileName), manifest.FileCount, manifest.PartCount));
+                    return 0;
+                }
                 Console.Error.WriteLine("usage: Publish sign <FileList|Lines|Update> <file>");
+                Console.Error.WriteLine("       Publish publish <clientRoot> <wwwDir> <baseUrl>");
                 return 2;
             }
             catch (Exception ex)
@@ -41,6 +50,39 @@ namespace PeldeVo.Publish
             return sigPath;
         }
 
+        /// <summary>
+        /// Publishes a client tree as an update the launcher can be served: signs the launcher
+        /// (peldevo.exe) and lines.json in <paramref name="clientRoot"/> when present, writes and
+        /// signs scripts/client.files there, builds the part archives into
+        /// &lt;wwwDir&gt;/parts and the signed update_manifest.json into <paramref name="wwwDir"/>,
+        /// and copies beside them what the launcher fetches directly: PeldeVo.exe and its .sig,
+        /// PeldeVo.Core.dll, lines.json and its .sig.
+        /// </summary>
+        public static UpdateManifest Publish(string clientRoot, string wwwDir, string baseUrl)
+        {
+            string launcher = FindTopLevelFile(clientRoot, "peldevo.exe");
+            string lines = FindTopLevelFile(clientRoot, "lines.json");
+            string core = FindTopLevelFile(clientRoot, "peldevo.core.dll");
+            if (launcher != null) Sign(RsaKeyDomain.Update, launcher);
+            if (lines != null) Sign(RsaKeyDomain.Lines, lines);
+
+            string listPath = Path.Combine(clientRoot, "scripts", "client.files");
+            ClientFilesManifest.Build(clientRoot, new ClientFilesOptions()).Write(listPath);
+            Sign(RsaKeyDomain.FileList, listPath);
+
+            UpdateManifest manifest = UpdateManifest.Build(clientRoot, Path.Combine(wwwDir, "parts"),
+                new UpdateManifestBuildOptions { BaseUrl = baseUrl, LauncherSourcePath = launcher });
+            string manifestPath = Path.Combine(wwwDir, UpdateManifest.DefaultFileName);
+            manifest.Write(manifestPath);
+            Sign(RsaKeyDomain.Update, manifestPath);
+
+            if (launcher != null) CopyWithSignature(launcher, Path.Combine(wwwDir, "PeldeVo.exe"));
+            if (core != null) File.Copy(core, Path.Combine(wwwDir, "PeldeVo.Core.dll"), true);
+            if (lines != null) CopyWithSignature(lines, Path.Combine(wwwDir, "lines.json"));
+            return manifest;
+        }
+
+        /// <summary>Signs <paramref name="data"/> with the stand-in private key of the domain.</summary>
         public static byte[] SignBytes(RsaKeyDomain domain, byte[] data)
         {
             string keyPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "keys", domain + ".private.xml");
@@ -50,6 +92,22 @@ namespace PeldeVo.Publish
                 rsa.FromXmlString(File.ReadAllText(keyPath));
                 return rsa.SignData(data, CryptoConfig.MapNameToOID("SHA256"));
             }
+        }
+
+        /// <summary>The file directly in <paramref name="directory"/> named <paramref name="name"/> in any case, or null.</summary>
+        private static string FindTopLevelFile(string directory, string name)
+        {
+            foreach (string file in Directory.GetFiles(directory))
+            {
+                if (string.Equals(Path.GetFileName(file), name, StringComparison.OrdinalIgnoreCase)) return file;
+            }
+            return null;
+        }
+
+        private static void CopyWithSignature(string source, string destination)
+        {
+            File.Copy(source, destination, true);
+            File.Copy(source + ".sig", destination + ".sig", true);
         }
     }
 }
