@@ -8,6 +8,8 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using PeldeVo.Core;
 
@@ -20,6 +22,24 @@ namespace PeldeVo.Game
         public static int Main(string[] args)
         {
             string exeDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            // PeldeVo.Core.dll sits beside the launcher in the client root, one folder up; its name
+            // is matched ignoring case, as Windows does.
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
+            {
+                string wanted = new AssemblyName(e.Name).Name + ".dll";
+                foreach (string file in Directory.GetFiles(Path.GetDirectoryName(exeDir), "*.dll"))
+                {
+                    if (string.Equals(Path.GetFileName(file), wanted, StringComparison.OrdinalIgnoreCase)) return Assembly.LoadFrom(file);
+                }
+                return null;
+            };
+            return Run(args, exeDir);
+        }
+
+        /// <summary>Kept apart from Main, so the Core is loaded only once the resolver is in place.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int Run(string[] args, string exeDir)
+        {
             string log = Path.Combine(exeDir, "game.log");
             string token = LaunchTicketManager.ExtractToken(Environment.CommandLine);
             EventWaitHandle ready;

@@ -51,9 +51,9 @@ namespace PeldeVo.Publish
         }
 
         /// <summary>
-        /// Publishes a client tree as an update the launcher can be served: signs the launcher
-        /// (peldevo.exe) and lines.json in <paramref name="clientRoot"/> when present, writes and
-        /// signs scripts/client.files there, builds the part archives into
+        /// Publishes a client tree as an update the launcher can be served: writes and signs
+        /// scripts/client.files in <paramref name="clientRoot"/>, then signs the launcher
+        /// (peldevo.exe) and lines.json there when present, builds the part archives into
         /// &lt;wwwDir&gt;/parts and the signed update_manifest.json into <paramref name="wwwDir"/>,
         /// and copies beside them what the launcher fetches directly: PeldeVo.exe and its .sig,
         /// PeldeVo.Core.dll, lines.json and its .sig.
@@ -63,12 +63,15 @@ namespace PeldeVo.Publish
             string launcher = FindTopLevelFile(clientRoot, "peldevo.exe");
             string lines = FindTopLevelFile(clientRoot, "lines.json");
             string core = FindTopLevelFile(clientRoot, "peldevo.core.dll");
-            if (launcher != null) Sign(RsaKeyDomain.Update, launcher);
-            if (lines != null) Sign(RsaKeyDomain.Lines, lines);
-
+            // The part archives leave out every .sig but the list's own, so the list must not pin
+            // the launcher's and lines.json's signatures: they are made after it.
+            if (launcher != null) File.Delete(launcher + ".sig");
+            if (lines != null) File.Delete(lines + ".sig");
             string listPath = Path.Combine(clientRoot, "scripts", "client.files");
             ClientFilesManifest.Build(clientRoot, new ClientFilesOptions()).Write(listPath);
             Sign(RsaKeyDomain.FileList, listPath);
+            if (launcher != null) Sign(RsaKeyDomain.Update, launcher);
+            if (lines != null) Sign(RsaKeyDomain.Lines, lines);
 
             UpdateManifest manifest = UpdateManifest.Build(clientRoot, Path.Combine(wwwDir, "parts"),
                 new UpdateManifestBuildOptions { BaseUrl = baseUrl, LauncherSourcePath = launcher });

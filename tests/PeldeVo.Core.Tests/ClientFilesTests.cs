@@ -20,6 +20,12 @@ namespace PeldeVo.Core.Tests
             dir.Write("peldevo.exe", "launcher");
             dir.Write("system/game.exe", "game binary");
             dir.Write("data/map.txt", "asset");
+            return SignList(dir, format);
+        }
+
+        /// <summary>Builds, writes and signs scripts/client.files over the tree; returns its path.</summary>
+        internal static string SignList(TempDir dir, ClientFilesFormat format = ClientFilesFormat.Text)
+        {
             string list = dir.Path(ClientFilesManifest.DefaultRelativePath);
             ClientFilesManifest.Build(dir.Root, new ClientFilesOptions { Format = format }).Write(list);
             Publisher.Sign(RsaKeyDomain.FileList, list);

@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using Xunit;
 
 namespace PeldeVo.Core.Tests
 {
@@ -41,6 +45,56 @@ namespace PeldeVo.Core.Tests
         {
             try { Directory.Delete(Root, true); }
             catch (IOException) { }
+        }
+    }
+
+    /// <summary>Client trees around the stand-in game (stubs/Game).</summary>
+    internal static class GameClient
+    {
+        /// <summary>The game as the code is told where it is: test trees use the lower-case names the list pins.</summary>
+        public const string GameExe = @"system\game.exe";
+
+        /// <summary>
+        /// A signed client tree: the stand-in game as system/game.exe, the Core beside the launcher,
+        /// and lines.json with line1 on <paramref name="linePort"/> of this machine.
+        /// </summary>
+        public static void Write(TempDir dir, int linePort)
+        {
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            dir.Write("system/game.exe", File.ReadAllBytes(Path.Combine(bin, "Game.exe")));
+            dir.Write("peldevo.core.dll", File.ReadAllBytes(Path.Combine(bin, "PeldeVo.Core.dll")));
+            dir.Write("peldevo.exe", "launcher");
+            dir.Write("lines.json", "{\"endpoints\":{\"line1\":\"127.0.0.1:" + linePort + "\"}}");
+            ClientFilesTests.SignList(dir);
+        }
+
+        /// <summary>A listener for the games to connect to, on a free port of this machine.</summary>
+        public static TcpListener Listen()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            return listener;
+        }
+
+        public static int PortOf(TcpListener listener)
+        {
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        /// <summary>The next game's connection; fails the test when none comes within 30 s.</summary>
+        public static TcpClient Accept(TcpListener listener)
+        {
+            var accept = listener.AcceptTcpClientAsync();
+            Assert.True(accept.Wait(30000), "the game never connected");
+            return accept.Result;
+        }
+
+        /// <summary>What the game logged; it logs its arguments once it is connected.</summary>
+        public static string WaitForLog(TempDir dir)
+        {
+            string log = dir.Path("system/game.log");
+            for (int i = 0; i < 300 && !File.Exists(log); i++) Thread.Sleep(100);
+            return File.ReadAllText(log);
         }
     }
 }
