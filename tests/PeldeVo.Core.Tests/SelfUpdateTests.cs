@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -57,6 +58,38 @@ namespace PeldeVo.Core.Tests
                 File.WriteAllBytes(served + ".sig", Publisher.SignBytes(RsaKeyDomain.Update, OldLauncher));
                 await Assert.ThrowsAsync<SelfUpdateException>(() => updater.StageAndVerifyAsync(manifest, http, CancellationToken.None));
                 Assert.False(File.Exists(updater.StagedExePath) || File.Exists(updater.StagedSigPath));
+            }
+        }
+
+        [Fact]
+        public async Task CoreUpdateStagesTheServedCoreAndHandsTheSwapToItsScript()
+        {
+            using (var http = new SecureHttpClient())
+            {
+                string name = "core-" + Guid.NewGuid().ToString("N");
+                string source = StandInServer.WriteClientTree(Path.Combine(temp, "source"), NewLauncher);
+                UpdateManifest manifest = await server.PublishAndFetchAsync(name, source, http);
+                string launcherDir = Path.GetDirectoryName(liveExe);
+                var statuses = new List<string>();
+
+                Assert.True(await CoreCompat.TrySelfUpdateCoreAndShimAsync(manifest, http, server.BaseUrl + name + "/", liveExe,
+                    "-updated", statuses.Add, CancellationToken.None));
+
+                byte[] core = File.ReadAllBytes(Path.Combine(source, "peldevo.core.dll"));
+                Assert.Equal(core, File.ReadAllBytes(Path.Combine(launcherDir, "PeldeVo.Core.new.dll")));
+                string script = File.ReadAllText(Path.Combine(launcherDir, "PeldeVo.coreupdate.bat"));
+                Assert.Contains("move /y \"%NEW_CORE%\" \"%LIVE_CORE%\" >NUL", script);
+                Assert.Contains("start \"\" \"%LIVE_EXE%\" -updated", script);
+                Assert.Single(statuses);
+                // The stand-in cmd.exe records the script it was handed.
+                string log = Path.Combine(launcherDir, "cmd.exe.log");
+                for (int i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains("--- end")); i++) await Task.Delay(100);
+                Assert.Contains("start \"\" \"%LIVE_EXE%\" -updated", File.ReadAllText(log));
+
+                // A live core that already matches the manifest leaves nothing to do.
+                File.WriteAllBytes(Path.Combine(launcherDir, "PeldeVo.Core.dll"), core);
+                Assert.False(await CoreCompat.TrySelfUpdateCoreAndShimAsync(manifest, http, server.BaseUrl + name + "/", liveExe,
+                    null, null, CancellationToken.None));
             }
         }
 
