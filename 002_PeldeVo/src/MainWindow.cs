@@ -231,6 +231,8 @@ namespace PeldeVo
                 await Task.Run(() => updater.ExecuteBatchSwapHandoff());
                 return true;
             }
+            // The backup and script of an earlier swap could not go while the old launcher ran.
+            updater.CleanupAfterSwap();
             return await CoreCompat.TrySelfUpdateCoreAndShimAsync(_manifest, _http, _baseUrl, exePath, null,
                 status => Post(() => _statusText.Text = status), CancellationToken.None);
         }
