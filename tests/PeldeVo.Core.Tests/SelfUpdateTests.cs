@@ -13,19 +13,19 @@ namespace PeldeVo.Core.Tests
         private static readonly byte[] OldLauncher = StandInServer.RandomBytes(3500, 10);
         private static readonly byte[] NewLauncher = StandInServer.RandomBytes(4000, 11);
         private readonly StandInServer server;
-        private readonly string temp = StandInServer.NewTempDirectory();
+        private readonly TempDir temp = new TempDir();
         private readonly string liveExe;
 
         public SelfUpdateTests(StandInServer server)
         {
             this.server = server;
-            liveExe = StandInServer.WriteFile(temp, @"install\PeldeVo.exe", OldLauncher);
+            liveExe = temp.Write("install/PeldeVo.exe", OldLauncher);
             File.WriteAllBytes(liveExe + ".sig", Publisher.SignBytes(RsaKeyDomain.Update, OldLauncher));
         }
 
         public void Dispose()
         {
-            StandInServer.DeleteQuietly(temp);
+            temp.Dispose();
         }
 
         [Fact]
@@ -34,7 +34,7 @@ namespace PeldeVo.Core.Tests
             using (var http = new SecureHttpClient())
             {
                 string name = "self-" + Guid.NewGuid().ToString("N");
-                UpdateManifest manifest = await server.PublishAndFetchAsync(name, StandInServer.WriteClientTree(Path.Combine(temp, "source"), NewLauncher), http);
+                UpdateManifest manifest = await server.PublishAndFetchAsync(name, StandInServer.WriteClientTree(temp.Path("source"), NewLauncher), http);
                 var updater = new LauncherSelfUpdater(liveExe);
 
                 SelfUpdateCheckResult check = updater.Inspect(manifest);
@@ -67,7 +67,7 @@ namespace PeldeVo.Core.Tests
             using (var http = new SecureHttpClient())
             {
                 string name = "core-" + Guid.NewGuid().ToString("N");
-                string source = StandInServer.WriteClientTree(Path.Combine(temp, "source"), NewLauncher);
+                string source = StandInServer.WriteClientTree(temp.Path("source"), NewLauncher);
                 UpdateManifest manifest = await server.PublishAndFetchAsync(name, source, http);
                 string launcherDir = Path.GetDirectoryName(liveExe);
                 var statuses = new List<string>();

@@ -17,15 +17,14 @@ namespace PeldeVo.Core.Tests
     /// </summary>
     public sealed class StandInServer : IDisposable
     {
-        private readonly string root;
+        private readonly TempDir root = new TempDir();
         private readonly Process nginx;
 
         /// <summary>Starts nginx and waits until it accepts connections.</summary>
         public StandInServer()
         {
-            root = Path.Combine(Path.GetTempPath(), "standin-server-" + Guid.NewGuid().ToString("N"));
-            string prefix = Path.Combine(root, "nginx");
-            WwwDirectory = Path.Combine(root, "www");
+            string prefix = root.Path("nginx");
+            WwwDirectory = root.Path("www");
             Directory.CreateDirectory(prefix);
             Directory.CreateDirectory(WwwDirectory);
 
@@ -94,21 +93,12 @@ namespace PeldeVo.Core.Tests
         /// </summary>
         public static string WriteClientTree(string clientRoot, byte[] launcherBytes)
         {
-            WriteFile(clientRoot, "peldevo.exe", launcherBytes);
-            WriteFile(clientRoot, "peldevo.core.dll", RandomBytes(3000, 2));
-            WriteFile(clientRoot, @"system\game.exe", RandomBytes(5000, 3));
-            WriteFile(clientRoot, @"data\big.bin", RandomBytes(300000, 4));
-            WriteFile(clientRoot, @"data\readme.txt", Encoding.UTF8.GetBytes("不朽海盜王 readme\n"));
+            TempDir.WriteFile(clientRoot, "peldevo.exe", launcherBytes);
+            TempDir.WriteFile(clientRoot, "peldevo.core.dll", RandomBytes(3000, 2));
+            TempDir.WriteFile(clientRoot, @"system\game.exe", RandomBytes(5000, 3));
+            TempDir.WriteFile(clientRoot, @"data\big.bin", RandomBytes(300000, 4));
+            TempDir.WriteFile(clientRoot, @"data\readme.txt", Encoding.UTF8.GetBytes("不朽海盜王 readme\n"));
             return clientRoot;
-        }
-
-        /// <summary>Writes <paramref name="bytes"/> to <paramref name="relative"/> under <paramref name="root"/>, creating folders.</summary>
-        public static string WriteFile(string root, string relative, byte[] bytes)
-        {
-            string path = Path.Combine(root, relative.Replace('\\', Path.DirectorySeparatorChar));
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllBytes(path, bytes);
-            return path;
         }
 
         /// <summary>Reproducible pseudo-random bytes.</summary>
@@ -117,24 +107,6 @@ namespace PeldeVo.Core.Tests
             var bytes = new byte[length];
             new Random(seed).NextBytes(bytes);
             return bytes;
-        }
-
-        /// <summary>A fresh temp directory path (not created) that <see cref="DeleteQuietly"/> removes.</summary>
-        public static string NewTempDirectory()
-        {
-            return Path.Combine(Path.GetTempPath(), "standin-test-" + Guid.NewGuid().ToString("N"));
-        }
-
-        /// <summary>Removes a directory tree, ignoring failures.</summary>
-        public static void DeleteQuietly(string directory)
-        {
-            try
-            {
-                if (Directory.Exists(directory)) Directory.Delete(directory, true);
-            }
-            catch (Exception)
-            {
-            }
         }
 
         /// <summary>Stops nginx and removes its folders.</summary>
@@ -149,7 +121,7 @@ namespace PeldeVo.Core.Tests
             {
             }
             nginx.Dispose();
-            DeleteQuietly(root);
+            root.Dispose();
         }
 
         private static string FindStubs()

@@ -35,7 +35,13 @@ namespace PeldeVo.Core.Tests
         /// <summary>Writes bytes to a relative path, creating its folders; returns the full path.</summary>
         public string Write(string relative, byte[] bytes)
         {
-            string full = Path(relative);
+            return WriteFile(Root, relative, bytes);
+        }
+
+        /// <summary>Writes bytes to <paramref name="relative"/> ('/' or '\') under any <paramref name="root"/>, creating folders.</summary>
+        public static string WriteFile(string root, string relative, byte[] bytes)
+        {
+            string full = System.IO.Path.Combine(root, relative.Replace('\\', '/').Replace('/', System.IO.Path.DirectorySeparatorChar));
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(full));
             File.WriteAllBytes(full, bytes);
             return full;

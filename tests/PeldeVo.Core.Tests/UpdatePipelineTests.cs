@@ -13,7 +13,7 @@ namespace PeldeVo.Core.Tests
     public sealed class UpdatePipelineTests : IClassFixture<StandInServer>, IDisposable
     {
         private readonly StandInServer server;
-        private readonly string temp = StandInServer.NewTempDirectory();
+        private readonly TempDir temp = new TempDir();
         private readonly SecureHttpClient http = new SecureHttpClient();
 
         public UpdatePipelineTests(StandInServer server)
@@ -24,17 +24,17 @@ namespace PeldeVo.Core.Tests
         public void Dispose()
         {
             http.Dispose();
-            StandInServer.DeleteQuietly(temp);
+            temp.Dispose();
         }
 
         [Fact]
         public void BuiltManifestReloadsSignedAndRebuildsToTheSameParts()
         {
-            string root = StandInServer.WriteClientTree(Path.Combine(temp, "client"), StandInServer.RandomBytes(4000, 1));
+            string root = StandInServer.WriteClientTree(temp.Path("client"), StandInServer.RandomBytes(4000, 1));
             var options = new UpdateManifestBuildOptions { BaseUrl = "https://localhost/u/", MaxFilesPerPart = 2 };
             options.Delete.Add("old/legacy.dat");
-            UpdateManifest built = UpdateManifest.Build(root, Path.Combine(temp, "parts"), options);
-            string path = Path.Combine(temp, UpdateManifest.DefaultFileName);
+            UpdateManifest built = UpdateManifest.Build(root, temp.Path("parts"), options);
+            string path = temp.Path(UpdateManifest.DefaultFileName);
             built.Write(path);
             Publisher.Sign(RsaKeyDomain.Update, path);
 
@@ -42,14 +42,14 @@ namespace PeldeVo.Core.Tests
             Assert.Equal(3, built.PartCount);
             foreach (UpdatePart part in built.Parts)
             {
-                Assert.Equal(part.Sha256, FenvotixHash.FileHex(Path.Combine(temp, "parts", part.FileName)));
+                Assert.Equal(part.Sha256, FenvotixHash.FileHex(temp.Path("parts/" + part.FileName)));
             }
             // Part ids depend on the bytes alone, not on when the files were written or packed.
             foreach (string file in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
             {
                 File.SetLastWriteTimeUtc(file, new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc));
             }
-            UpdateManifest rebuilt = UpdateManifest.Build(root, Path.Combine(temp, "parts2"), options);
+            UpdateManifest rebuilt = UpdateManifest.Build(root, temp.Path("parts2"), options);
             Assert.Equal(built.Parts.Select(p => p.PartId), rebuilt.Parts.Select(p => p.PartId));
 
             File.AppendAllText(path, " ");
@@ -59,13 +59,13 @@ namespace PeldeVo.Core.Tests
         [Fact]
         public async Task HealFillsAnEmptyClientRootResumingAnInterruptedPartDownload()
         {
-            string source = StandInServer.WriteClientTree(Path.Combine(temp, "source"), StandInServer.RandomBytes(4000, 1));
+            string source = StandInServer.WriteClientTree(temp.Path("source"), StandInServer.RandomBytes(4000, 1));
             UpdateManifest manifest = await server.PublishAndFetchAsync("fill", source, http);
             UpdatePart part = Assert.Single(manifest.Parts);
             byte[] partBytes = File.ReadAllBytes(Path.Combine(server.WwwDirectory, "fill", "parts", part.FileName));
             int half = partBytes.Length / 2;
-            var workspace = new UpdateWorkspace(Path.Combine(temp, "client"));
-            string partial = StandInServer.WriteFile(workspace.PartsDirectory, part.FileName + UpdateWorkspace.PartialSuffix, partBytes.Take(half).ToArray());
+            var workspace = new UpdateWorkspace(temp.Path("client"));
+            string partial = TempDir.WriteFile(workspace.PartsDirectory, part.FileName + UpdateWorkspace.PartialSuffix, partBytes.Take(half).ToArray());
 
             UpdateSelfHealRunReport run = await new UpdateSelfHealer(workspace).HealAsync(manifest, null, http, null, CancellationToken.None);
 
@@ -86,13 +86,13 @@ namespace PeldeVo.Core.Tests
         [Fact]
         public async Task HealRepairsChangedAndMissingFilesDeletesObsoleteOnesAndFastSkipsTheRest()
         {
-            string source = StandInServer.WriteClientTree(Path.Combine(temp, "source"), StandInServer.RandomBytes(4000, 1));
+            string source = StandInServer.WriteClientTree(temp.Path("source"), StandInServer.RandomBytes(4000, 1));
             UpdateManifest manifest = await server.PublishAndFetchAsync("repair", source, http);
             // An installed client: the published tree with its signed list.
-            string root = Path.Combine(temp, "client");
+            string root = temp.Path("client");
             foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {
-                StandInServer.WriteFile(root, file.Substring(source.Length + 1), File.ReadAllBytes(file));
+                TempDir.WriteFile(root, file.Substring(source.Length + 1), File.ReadAllBytes(file));
             }
             var workspace = new UpdateWorkspace(root);
             var healer = new UpdateSelfHealer(workspace);
@@ -101,9 +101,9 @@ namespace PeldeVo.Core.Tests
             Assert.False(first.Scan.NeedsRepair);
             Assert.Equal(manifest.FileCount, first.Scan.HashedOnDiskCount);
 
-            StandInServer.WriteFile(root, @"data\readme.txt", Encoding.UTF8.GetBytes("changed"));
+            TempDir.WriteFile(root, @"data\readme.txt", Encoding.UTF8.GetBytes("changed"));
             File.Delete(Path.Combine(root, "system", "game.exe"));
-            StandInServer.WriteFile(root, @"old\legacy.dat", new byte[] { 1 });
+            TempDir.WriteFile(root, @"old\legacy.dat", new byte[] { 1 });
             File.WriteAllText(workspace.PendingPath, manifest.Version);
             var withDelete = new UpdateManifest(manifest.Version, manifest.Generated, manifest.BaseUrl, manifest.Parts, manifest.Files,
                 manifest.Launcher, new[] { "old/legacy.dat" }, manifest.Dirs);
@@ -127,13 +127,13 @@ namespace PeldeVo.Core.Tests
         [Fact]
         public async Task HealRefusesAServedPartThatDiffersFromTheManifest()
         {
-            string source = StandInServer.WriteClientTree(Path.Combine(temp, "source"), StandInServer.RandomBytes(4000, 1));
+            string source = StandInServer.WriteClientTree(temp.Path("source"), StandInServer.RandomBytes(4000, 1));
             UpdateManifest manifest = await server.PublishAndFetchAsync("badpart", source, http);
             string served = Path.Combine(server.WwwDirectory, "badpart", "parts", manifest.Parts[0].FileName);
             byte[] bytes = File.ReadAllBytes(served);
             bytes[bytes.Length / 2] ^= 0xFF;
             File.WriteAllBytes(served, bytes);
-            var workspace = new UpdateWorkspace(Path.Combine(temp, "client"));
+            var workspace = new UpdateWorkspace(temp.Path("client"));
 
             await Assert.ThrowsAsync<PartVerificationException>(() => new UpdateSelfHealer(workspace).HealAsync(manifest, null, http, null, CancellationToken.None));
 
@@ -146,9 +146,9 @@ namespace PeldeVo.Core.Tests
         [Fact]
         public async Task HealRefusesWhenTheDriveLacksTheSafetyMargin()
         {
-            string source = StandInServer.WriteClientTree(Path.Combine(temp, "source"), StandInServer.RandomBytes(4000, 1));
+            string source = StandInServer.WriteClientTree(temp.Path("source"), StandInServer.RandomBytes(4000, 1));
             UpdateManifest manifest = await server.PublishAndFetchAsync("space", source, http);
-            var workspace = new UpdateWorkspace(Path.Combine(temp, "client"));
+            var workspace = new UpdateWorkspace(temp.Path("client"));
             var options = new UpdateSelfHealOptions();
             // Room for the download and the staging copies, but not for the margin on top.
             options.DiskSpaceOptions.FreeSpaceProvider = path => manifest.TotalDownloadSize + manifest.TotalSize;
@@ -162,7 +162,7 @@ namespace PeldeVo.Core.Tests
         [Fact]
         public async Task SecureHttpClientFollowsNoRedirectAndRefusesPlainHttp()
         {
-            StandInServer.WriteFile(server.WwwDirectory, "plain.txt", new byte[] { 1 });
+            TempDir.WriteFile(server.WwwDirectory, "plain.txt", new byte[] { 1 });
             RedirectForbiddenException redirect = await Assert.ThrowsAsync<RedirectForbiddenException>(
                 () => http.GetBytesAsync(server.BaseUrl + "redirect/plain.txt", 1024, null, CancellationToken.None));
             Assert.Equal(302, redirect.StatusCode);
@@ -173,7 +173,7 @@ namespace PeldeVo.Core.Tests
         [Fact]
         public async Task NewsAreFetchedOverHttpsOnly()
         {
-            StandInServer.WriteFile(server.WwwDirectory, "news.json",
+            TempDir.WriteFile(server.WwwDirectory, "news.json",
                 Encoding.UTF8.GetBytes("[{\"id\":1,\"title\":\"維護公告\",\"category\":\"notice\"},{\"id\":2,\"title\":\"新活動\"}]"));
 
             var news = await NewsAndReleaseNotesService.FetchNewsAsync(server.BaseUrl + "news.json");
@@ -187,7 +187,7 @@ namespace PeldeVo.Core.Tests
         {
             string name = Guid.NewGuid().ToString("N") + ".mp4";
             byte[] video = StandInServer.RandomBytes(4096, 5);
-            string served = StandInServer.WriteFile(server.WwwDirectory, name, video);
+            string served = TempDir.WriteFile(server.WwwDirectory, name, video);
 
             string cached = await OfficialSiteService.EnsureMediaCachedAsync(server.BaseUrl + name);
             Assert.NotNull(cached);

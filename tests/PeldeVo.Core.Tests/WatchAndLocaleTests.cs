@@ -17,9 +17,9 @@ namespace PeldeVo.Core.Tests
         [Fact]
         public void MonitoredPortsFromClientRoot()
         {
-            string root = NewTempDir();
-            try
+            using (var dir = new TempDir())
             {
+                string root = dir.Root;
                 Directory.CreateDirectory(Path.Combine(root, "scripts"));
                 Directory.CreateDirectory(Path.Combine(root, "user"));
                 File.WriteAllText(Path.Combine(root, "scripts", "ws_endpoint.txt"), "# wss://c.example:1111\n\n  wss://gw.example:7443/ws  \ntcp\nnot a url\n");
@@ -31,10 +31,6 @@ namespace PeldeVo.Core.Tests
 
                 Assert.Equal(new[] { 80, 443, 1973, 2100, 2200, 5000, 7443, 8080, 9001, 9002, 9443, 9444 }, fromFiles.OrderBy(p => p));
                 Assert.Equal(new[] { 80, 443, 1973, 3300, 7443, 8080, 9443, 9444 }, withManifest.OrderBy(p => p));
-            }
-            finally
-            {
-                Directory.Delete(root, true);
             }
         }
 
@@ -67,9 +63,9 @@ namespace PeldeVo.Core.Tests
         [Fact]
         public void LocaleUnattendFile()
         {
-            string root = NewTempDir();
-            try
+            using (var dir = new TempDir())
             {
+                string root = dir.Root;
                 string staging = Path.Combine(root, "a", "b");
 
                 Assert.Null(LocaleFix.ApplyLocale(staging, false));
@@ -83,10 +79,6 @@ namespace PeldeVo.Core.Tests
                 XElement user = doc.Root.Element(gs + "UserList").Element(gs + "User");
                 Assert.Equal(("Current", "true", "true"), ((string)user.Attribute("UserID"), (string)user.Attribute("CopySettingsToDefaultUserAcct"), (string)user.Attribute("CopySettingsToSystemAcct")));
                 Assert.Equal(Path.Combine(staging, "TW_Locale.xml"), LocaleFix.WriteUnattendXml(staging));
-            }
-            finally
-            {
-                Directory.Delete(root, true);
             }
         }
 
@@ -145,13 +137,6 @@ namespace PeldeVo.Core.Tests
             {
                 Thread.CurrentThread.CurrentCulture = saved;
             }
-        }
-
-        private static string NewTempDir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "watch-locale-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
         }
     }
 }
