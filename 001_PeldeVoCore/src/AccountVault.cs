@@ -78,16 +78,7 @@ namespace PeldeVo.Core
                 });
             }
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-            string temp = FilePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            try
-            {
-                File.WriteAllText(temp, Json.Stringify(new Dictionary<string, object> { { "slots", saved } }), new UTF8Encoding(false));
-                UpdateWorkspace.AtomicSwap(temp, FilePath);
-            }
-            finally
-            {
-                UpdateWorkspace.DeleteQuietly(temp);
-            }
+            LauncherSelfUpdater.WriteAtomic(FilePath, new UTF8Encoding(false).GetBytes(Json.Stringify(new Dictionary<string, object> { { "slots", saved } })));
         }
 
         /// <summary>Replaces what slot <paramref name="slotIndex"/> holds and saves the vault.</summary>

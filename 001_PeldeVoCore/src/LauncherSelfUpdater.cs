@@ -577,7 +577,7 @@ namespace PeldeVo.Core
         /// rename is the only step that exposes the new file, so observers either see the
         /// old content or the fully-written content - never a partial write.
         /// </summary>
-        private static void WriteAtomic(string destinationPath, byte[] data)
+        internal static void WriteAtomic(string destinationPath, byte[] data)
         {
             // The unique temp name sits beside the destination. It stays on the same volume for
             // the rename and does not collide with a parallel write.
