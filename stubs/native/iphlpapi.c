@@ -207,7 +207,10 @@ uint32_t GetExtendedTcpTable(void *pTcpTable, int32_t *pdwSize, int32_t bOrder, 
     if (needed > INT32_MAX) { free(sockets); return ERROR_NOT_ENOUGH_MEMORY; }
     if (pTcpTable == NULL || *pdwSize < 0 || (size_t)*pdwSize < needed)
     {
-        *pdwSize = (int32_t)needed;
+        // Room for connections opened between this size query and the caller's next call, which
+        // reads the table without asking again.
+        size_t roomy = needed + 64 * rowSize;
+        *pdwSize = (int32_t)(roomy > INT32_MAX ? needed : roomy);
         free(sockets);
         return ERROR_INSUFFICIENT_BUFFER;
     }
