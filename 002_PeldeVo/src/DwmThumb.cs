@@ -41,10 +41,6 @@ namespace PeldeVo
         [DllImport("dwmapi.dll")]
         private static extern int DwmUnregisterThumbnail(IntPtr thumb);
 
-        [DllImport("user32.dll")]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool IsWindow(IntPtr hwnd);
-
         private readonly IntPtr _sourceHwnd;
         private IntPtr _thumb;
 
@@ -62,7 +58,7 @@ namespace PeldeVo
         /// <summary>The thumbnail is registered and its source window still exists.</summary>
         public bool Ok
         {
-            get { return _thumb != IntPtr.Zero && IsWindow(_sourceHwnd); }
+            get { return _thumb != IntPtr.Zero && GameWindowHelper.IsWindow(_sourceHwnd); }
         }
 
         /// <summary>

@@ -27,7 +27,7 @@ namespace PeldeVo
         private static extern bool IsWindowVisible(IntPtr h);
 
         [DllImport("user32.dll", EntryPoint = "IsWindow")]
-        private static extern bool IsWindow(IntPtr h);
+        internal static extern bool IsWindow(IntPtr h);
 
         [DllImport("user32.dll", EntryPoint = "GetWindow")]
         private static extern IntPtr GetWindow(IntPtr h, uint cmd);
