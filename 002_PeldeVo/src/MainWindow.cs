@@ -481,7 +481,8 @@ namespace PeldeVo
 
         /// <summary>
         /// Repairs the client against the update manifest (fetched now if the start-up could not),
-        /// checked at the end against the signed scripts/client.files when that verifies.
+        /// checked at the end against the signed scripts/client.files of the manifest's version,
+        /// fetched from the update server.
         /// </summary>
         private async void OnRepair(object sender, RoutedEventArgs e)
         {
@@ -492,11 +493,13 @@ namespace PeldeVo
                 _repairStatus.Text = "正在取得更新清單...";
                 if (_manifest == null) _manifest = await FetchUpdateManifestAsync();
                 UpdateManifest manifest = _manifest;
-                string listPath = Path.Combine(_clientRoot, "scripts", "client.files");
+                SignedDocument list = await _http.GetSignedAsync(_baseUrl + ClientFilesManifest.DefaultRelativePath,
+                    RsaKeyDomain.FileList, ClientFilesManifest.MaxListBytes, null, CancellationToken.None);
+                ClientFilesManifest clientFiles = ClientFilesManifest.VerifyAndParse(list.Data, list.Signature);
                 var healer = new UpdateSelfHealer(new UpdateWorkspace(_clientRoot));
                 _repairStatus.Text = "正在檢查遊戲檔案...";
                 UpdateSelfHealRunReport report = await Task.Run(() => healer.HealAsync(manifest, null, _http,
-                    LoadClientFiles(listPath), progress => Post(() => ShowHealProgress(progress)), CancellationToken.None));
+                    clientFiles, progress => Post(() => ShowHealProgress(progress)), CancellationToken.None));
                 _repairProgress.Value = 100;
                 _repairStatus.Text = string.Format(CultureInfo.InvariantCulture,
                     "修復完成：檢查 {0} 個檔案，修復 {1} 個，下載 {2}。",
@@ -514,18 +517,6 @@ namespace PeldeVo
                 // Files may have changed even when the run failed part-way.
                 ClientProtection.Invalidate(_clientRoot);
                 _repairButton.IsEnabled = true;
-            }
-        }
-
-        private static ClientFilesManifest LoadClientFiles(string listPath)
-        {
-            try
-            {
-                return ClientFilesManifest.LoadAndVerify(listPath);
-            }
-            catch (Exception)
-            {
-                return null;
             }
         }
 

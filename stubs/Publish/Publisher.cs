@@ -56,7 +56,8 @@ namespace PeldeVo.Publish
         /// (peldevo.exe) and lines.json there when present, builds the part archives into
         /// &lt;wwwDir&gt;/parts and the signed update_manifest.json into <paramref name="wwwDir"/>,
         /// and copies beside them what the launcher fetches directly: PeldeVo.exe and its .sig,
-        /// PeldeVo.Core.dll, lines.json and its .sig.
+        /// PeldeVo.Core.dll, lines.json and its .sig, and scripts/client.files and its .sig under
+        /// &lt;wwwDir&gt;/scripts.
         /// </summary>
         public static UpdateManifest Publish(string clientRoot, string wwwDir, string baseUrl)
         {
@@ -82,6 +83,8 @@ namespace PeldeVo.Publish
             if (launcher != null) CopyWithSignature(launcher, Path.Combine(wwwDir, "PeldeVo.exe"));
             if (core != null) File.Copy(core, Path.Combine(wwwDir, "PeldeVo.Core.dll"), true);
             if (lines != null) CopyWithSignature(lines, Path.Combine(wwwDir, "lines.json"));
+            Directory.CreateDirectory(Path.Combine(wwwDir, "scripts"));
+            CopyWithSignature(listPath, Path.Combine(wwwDir, "scripts", "client.files"));
             return manifest;
         }
 

@@ -125,6 +125,35 @@ namespace PeldeVo.Core.Tests
         }
 
         [Fact]
+        public async Task HealBringsAnInstalledClientToANewerPublishedVersionCheckedAgainstTheServedList()
+        {
+            string source = StandInServer.WriteClientTree(temp.Path("source"), StandInServer.RandomBytes(4000, 1));
+            await server.PublishAndFetchAsync("upgrade", source, http);
+            string root = temp.Path("client");
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                TempDir.WriteFile(root, file.Substring(source.Length + 1), File.ReadAllBytes(file));
+            }
+            // The next version: two changed files and a new one.
+            TempDir.WriteFile(source, @"data\readme.txt", Encoding.UTF8.GetBytes("version 2"));
+            TempDir.WriteFile(source, @"system\game.exe", StandInServer.RandomBytes(5000, 6));
+            TempDir.WriteFile(source, @"data\new.bin", StandInServer.RandomBytes(700, 7));
+            UpdateManifest manifest = await server.PublishAndFetchAsync("upgrade", source, http);
+
+            // As the repair page does: the list of the manifest's version, fetched beside it.
+            SignedDocument list = await http.GetSignedAsync(server.BaseUrl + "upgrade/" + ClientFilesManifest.DefaultRelativePath,
+                RsaKeyDomain.FileList, ClientFilesManifest.MaxListBytes, null, CancellationToken.None);
+            ClientFilesManifest clientFiles = ClientFilesManifest.VerifyAndParse(list.Data, list.Signature);
+            UpdateSelfHealRunReport run = await new UpdateSelfHealer(new UpdateWorkspace(root)).HealAsync(manifest, null, http, clientFiles, CancellationToken.None);
+
+            Assert.Equal(new[] { "data/new.bin" }, run.Scan.MissingFiles);
+            Assert.Equal(new[] { "data/readme.txt", "scripts/client.files", "scripts/client.files.sig", "system/game.exe" },
+                run.Scan.MismatchedFiles.OrderBy(f => f, StringComparer.Ordinal));
+            Assert.True(run.FinalClientFilesReport.Ok);
+            Assert.Equal(list.Data, File.ReadAllBytes(Path.Combine(root, "scripts", "client.files")));
+        }
+
+        [Fact]
         public async Task HealRefusesAServedPartThatDiffersFromTheManifest()
         {
             string source = StandInServer.WriteClientTree(temp.Path("source"), StandInServer.RandomBytes(4000, 1));
