@@ -88,12 +88,7 @@ namespace PeldeVo.Core.Tests
         {
             string source = StandInServer.WriteClientTree(temp.Path("source"), StandInServer.RandomBytes(4000, 1));
             UpdateManifest manifest = await server.PublishAndFetchAsync("repair", source, http);
-            // An installed client: the published tree with its signed list.
-            string root = temp.Path("client");
-            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-            {
-                TempDir.WriteFile(root, file.Substring(source.Length + 1), File.ReadAllBytes(file));
-            }
+            string root = Install(source, temp.Path("client"));
             var workspace = new UpdateWorkspace(root);
             var healer = new UpdateSelfHealer(workspace);
             ClientFilesManifest clientFiles = ClientFilesManifest.LoadAndVerify(Path.Combine(root, "scripts", "client.files"));
@@ -129,11 +124,7 @@ namespace PeldeVo.Core.Tests
         {
             string source = StandInServer.WriteClientTree(temp.Path("source"), StandInServer.RandomBytes(4000, 1));
             await server.PublishAndFetchAsync("upgrade", source, http);
-            string root = temp.Path("client");
-            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-            {
-                TempDir.WriteFile(root, file.Substring(source.Length + 1), File.ReadAllBytes(file));
-            }
+            string root = Install(source, temp.Path("client"));
             // The next version: two changed files and a new one.
             TempDir.WriteFile(source, @"data\readme.txt", Encoding.UTF8.GetBytes("version 2"));
             TempDir.WriteFile(source, @"system\game.exe", StandInServer.RandomBytes(5000, 6));
@@ -151,6 +142,16 @@ namespace PeldeVo.Core.Tests
                 run.Scan.MismatchedFiles.OrderBy(f => f, StringComparer.Ordinal));
             Assert.True(run.FinalClientFilesReport.Ok);
             Assert.Equal(list.Data, File.ReadAllBytes(Path.Combine(root, "scripts", "client.files")));
+        }
+
+        /// <summary>An installed client: the published tree with its signed list; returns its root.</summary>
+        private static string Install(string source, string root)
+        {
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                TempDir.WriteFile(root, file.Substring(source.Length + 1), File.ReadAllBytes(file));
+            }
+            return root;
         }
 
         [Fact]
