@@ -276,6 +276,9 @@ namespace PeldeVo.Core
             EnsureNoReparsePointsOnSwapPaths();
             StringBuilder script = new StringBuilder();
             script.AppendLine("@echo off");
+            // cmd reads a script in the console's code page; from here on it reads UTF-8, so a
+            // launcher folder with non-ASCII characters keeps its paths.
+            script.AppendLine("chcp 65001 >NUL");
             script.AppendLine("setlocal EnableExtensions");
             script.AppendLine("rem PeldeVo 2.0 Phase P2 atomic self-update handoff script");
             // EscapeBatchValue strips quotes and doubles percent signs. This keeps each path
@@ -348,7 +351,7 @@ namespace PeldeVo.Core
             script.AppendLine("exit /b 0");
 
             // Encoded as UTF-8 without a BOM. A BOM in front of "@echo off" would be read by cmd
-            // as part of the first command.
+            // as part of the first command; the chcp line above makes cmd read the rest as UTF-8.
             byte[] scriptBytes = new UTF8Encoding(false).GetBytes(script.ToString());
             WriteAtomic(SwapBatchScriptPath, scriptBytes);
             return SwapBatchScriptPath;

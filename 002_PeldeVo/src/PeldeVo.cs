@@ -389,6 +389,9 @@ namespace PeldeVo
             var helper = Path.Combine(launcherDir, "PeldeVo.coreupdate.bat");
             var sb = new System.Text.StringBuilder();
             sb.AppendLine("@echo off");
+            // cmd reads a script in the console's code page; from here on it reads UTF-8, so a
+            // launcher folder with non-ASCII characters keeps its paths.
+            sb.AppendLine("chcp 65001 >NUL");
             sb.AppendLine("setlocal EnableExtensions");
             // Quotes are stripped because each value sits inside a set "NAME=value" pair.
             sb.AppendLine("set \"LIVE_EXE=" + currentExePath.Replace("\"", "") + "\"");
@@ -429,7 +432,7 @@ namespace PeldeVo
             sb.AppendLine("start \"\" \"%LIVE_EXE%\"" + argTail);
             sb.AppendLine("exit /b 0");
             // UTF-8 without a BOM, since a BOM would precede @echo off and corrupt the first
-            // command.
+            // command; the chcp line above makes cmd read the rest as UTF-8.
             File.WriteAllBytes(helper, new System.Text.UTF8Encoding(false).GetBytes(sb.ToString()));
 
             var psi = new ProcessStartInfo("cmd.exe", "/c \"" + helper + "\"")

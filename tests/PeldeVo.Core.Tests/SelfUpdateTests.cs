@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using PeldeVo.Publish;
@@ -19,13 +20,21 @@ namespace PeldeVo.Core.Tests
         public SelfUpdateTests(StandInServer server)
         {
             this.server = server;
-            liveExe = temp.Write("install/PeldeVo.exe", OldLauncher);
+            // A launcher folder with non-ASCII characters, as under a localized user directory.
+            liveExe = temp.Write("install 遊戲/PeldeVo.exe", OldLauncher);
             File.WriteAllBytes(liveExe + ".sig", Publisher.SignBytes(RsaKeyDomain.Update, OldLauncher));
         }
 
         public void Dispose()
         {
             temp.Dispose();
+        }
+
+        /// <summary>cmd is switched to UTF-8 before the script's first non-ASCII character.</summary>
+        private static void AssertReadAsUtf8(string script)
+        {
+            int firstNonAscii = script.IndexOf(script.First(c => c > 0x7E));
+            Assert.InRange(script.IndexOf("chcp 65001 >NUL", StringComparison.Ordinal), 0, firstNonAscii);
         }
 
         [Fact]
@@ -80,6 +89,7 @@ namespace PeldeVo.Core.Tests
                 string script = File.ReadAllText(Path.Combine(launcherDir, "PeldeVo.coreupdate.bat"));
                 Assert.Contains("move /y \"%NEW_CORE%\" \"%LIVE_CORE%\" >NUL", script);
                 Assert.Contains("start \"\" \"%LIVE_EXE%\" -updated", script);
+                AssertReadAsUtf8(script);
                 Assert.Single(statuses);
                 // The stand-in cmd.exe records the script it was handed.
                 string log = Path.Combine(launcherDir, "cmd.exe.log");
@@ -117,6 +127,7 @@ namespace PeldeVo.Core.Tests
             string script = File.ReadAllText(updater.WriteSwapBatchScript("-x \"a & b\" & y%", 4242));
 
             Assert.Contains("set \"LIVE_EXE=" + liveExe + "\"", script);
+            AssertReadAsUtf8(script);
             Assert.Contains("set \"NEW_SIG=" + updater.StagedSigPath + "\"", script);
             Assert.Contains("tasklist /FI \"PID eq 4242\"", script);
             Assert.Contains("if not exist \"%NEW_EXE%\" exit /b 2", script);
