@@ -101,7 +101,13 @@ namespace PeldeVo.Core
                 output.Append((bool)value ? "true" : "false");
                 return;
             }
-            // Numbers are rendered as integers.
+            // A double, float or decimal keeps its fraction in its invariant round-trip form;
+            // every other number is rendered as an integer.
+            if (value is double || value is float || value is decimal)
+            {
+                output.Append(((IFormattable)value).ToString(value is decimal ? null : "R", CultureInfo.InvariantCulture));
+                return;
+            }
             output.Append(Convert.ToInt64(value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture));
         }
 

@@ -209,6 +209,13 @@ namespace PeldeVo.Core
             sb.Append(Magic).Append('\n');
             foreach (ClientFileEntry e in entries)
             {
+                // ParseText accepts printable ASCII only, so a list it could not read back is
+                // refused here, before it can be written and signed.
+                foreach (char c in e.Path)
+                {
+                    if (c < 0x20 || c > 0x7E)
+                        throw new InvalidDataException("the text format holds printable ASCII paths only, use the JSON format for: " + e.Path);
+                }
                 // One line per record: class, 64-hex hash, size, path, e.g. "H <hash> 1024
                 // system/game.exe". The path comes last so ParseText keeps any spaces in it.
                 sb.Append(e.IsLaunchClass ? 'H' : 'A').Append(' ');
@@ -278,10 +285,10 @@ namespace PeldeVo.Core
         /// </summary>
         public static ClientFilesManifest LoadAndVerify(string listPath, string signaturePath)
         {
-            // Throws when verification fails, so Parse below only runs after the file has
-            // verified. The byte cap applies to both reads.
-            SignatureVerifier.VerifyFileDetached(listPath, signaturePath, RsaKeyDomain.FileList, MaxListBytes);
+            // The list is read once, under the byte cap, and exactly those bytes are verified; a
+            // failure throws, so Parse below only sees bytes that verified.
             byte[] data = SignatureVerifier.ReadBounded(listPath, MaxListBytes);
+            SignatureVerifier.VerifyDetached(data, SignatureVerifier.ReadBounded(signaturePath, SignatureVerifier.MaxSignatureFileBytes), RsaKeyDomain.FileList);
             return Parse(data);
         }
 

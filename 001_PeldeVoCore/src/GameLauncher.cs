@@ -86,7 +86,7 @@ namespace PeldeVo.Core
             if (!File.Exists(exe)) throw new FileNotFoundException("找不到遊戲主程式：" + exe);
 
             // The ticket must exist before the process so its argument can go on the command line.
-            // It is disposed here only when no process came back.
+            // It is disposed here when the start throws or no process came back.
             LaunchTicket ticket = LaunchTicketManager.CreateTicket();
             string args = BuildArgs(user, pwd, line, character, bot) + " " + ticket.Argument;
             string redacted = RedactPassword(args);
@@ -103,7 +103,13 @@ namespace PeldeVo.Core
                 // through the shell with "runas", which raises a UAC prompt.
                 if (Log != null) Log("登入器未以系統管理員身分執行，改以 UAC 提權方式啟動遊戲");
                 ProcessStartInfo psiElevated = new ProcessStartInfo(exe, args) { WorkingDirectory = Path.GetFullPath(gameDir), UseShellExecute = true, Verb = "runas" };
-                p = Process.Start(psiElevated);
+                try { p = Process.Start(psiElevated); }
+                catch { ticket.Dispose(); throw; }
+            }
+            catch
+            {
+                ticket.Dispose();
+                throw;
             }
             // With shell execute, Process.Start may return null instead of a process.
             if (p == null)
@@ -121,6 +127,7 @@ namespace PeldeVo.Core
                     // running. Kill errors are ignored because the process may already have
                     // exited.
                     try { if (!p.HasExited) p.Kill(); } catch { }
+                    p.Dispose();
                     throw new LaunchHandshakeException(
                         $"遊戲啟動握手逾時或失敗 ({(int)timeout.TotalSeconds}s)，進程已終止", ticket.Token);
                 }

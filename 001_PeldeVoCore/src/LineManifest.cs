@@ -18,8 +18,7 @@ namespace PeldeVo.Core
         public int MaxExtraMs { get; set; } = 60;
         public string WsUrl { get; set; } = "";
         /// <summary>
-        /// Upper bound in bytes (64 KiB) that LoadAndVerify passes to the detached file signature
-        /// check.
+        /// Upper bound in bytes (64 KiB) on the lines.json that LoadAndVerify reads and verifies.
         /// </summary>
         public const long MaxManifestBytes = 65536L;
 
@@ -38,12 +37,10 @@ namespace PeldeVo.Core
             if (string.IsNullOrEmpty(linesJsonPath)) throw new ArgumentNullException(nameof(linesJsonPath));
             if (string.IsNullOrEmpty(sigPath)) throw new ArgumentNullException(nameof(sigPath));
 
-            // Perform mandatory signature verification before processing any settings
-            SignatureVerifier.VerifyFileDetached(linesJsonPath, sigPath, RsaKeyDomain.Lines, MaxManifestBytes);
-
-            // The file is read and parsed only after VerifyFileDetached returns; a verification
-            // failure propagates as an exception and nothing is parsed.
-            byte[] jsonBytes = File.ReadAllBytes(linesJsonPath);
+            // The file is read once and exactly those bytes are verified before any setting is
+            // parsed; a verification failure propagates as an exception and nothing is parsed.
+            byte[] jsonBytes = SignatureVerifier.ReadBounded(linesJsonPath, MaxManifestBytes);
+            SignatureVerifier.VerifyDetached(jsonBytes, SignatureVerifier.ReadBounded(sigPath, SignatureVerifier.MaxSignatureFileBytes), RsaKeyDomain.Lines);
             string json = Encoding.UTF8.GetString(jsonBytes);
             return FromJson(json);
         }

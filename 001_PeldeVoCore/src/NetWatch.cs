@@ -251,8 +251,9 @@ namespace PeldeVo.Core
             {
                 uint ret = GetExtendedTcpTable(ptr, ref bufLen, false,
                     family, TCP_TABLE_OWNER_PID_ALL, 0);
-                // Any nonzero result leaves this family's rows unread, so it contributes no PIDs.
-                if (ret != 0) return;
+                // Any nonzero result, such as a table that grew after the size call, fails the
+                // query, so GetEstablishedPids returns null instead of a set missing these rows.
+                if (ret != 0) throw new InvalidOperationException("GetExtendedTcpTable failed with " + ret);
 
                 // The table starts with a 4-byte row count. Rows follow from offset 4, which is
                 // why each row address adds 4.
@@ -279,7 +280,7 @@ namespace PeldeVo.Core
             }
             finally
             {
-                // Freed on every path, including the early return when the second call fails.
+                // Freed on every path, including the throw when the second call fails.
                 Marshal.FreeHGlobal(ptr);
             }
         }

@@ -516,6 +516,8 @@ namespace PeldeVo.Core
                     {
                         continue;
                     }
+                    // 1-based, as in the download phase.
+                    int partIdx = scan.PartsToFetch.IndexOf(part) + 1;
                     Action<FileExtractionRecord> perFileCb = null;
                     if (onProgress != null)
                     {
@@ -533,7 +535,7 @@ namespace PeldeVo.Core
                                 TotalDownloadBytes = totalDownloadBytes,
                                 CurrentPartBytes = part.Size,
                                 CurrentPartSize = part.Size,
-                                CurrentPartIndex = scan.PartsToFetch.Count,
+                                CurrentPartIndex = partIdx,
                                 TotalParts = scan.PartsToFetch.Count,
                                 ExtractedFiles = done,
                                 TotalFilesToRepair = totalToRepair,

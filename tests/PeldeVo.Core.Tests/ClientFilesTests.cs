@@ -61,6 +61,12 @@ namespace PeldeVo.Core.Tests
                 bytes[bytes.Length / 2] ^= 1;
                 File.WriteAllBytes(list, bytes);
                 Assert.Throws<CryptographicException>(() => ClientFilesManifest.LoadAndVerify(list));
+
+                // A file name outside printable ASCII: the JSON list carries it, the text format
+                // refuses it rather than write a list that its parser could not read back.
+                dir.Write("data/地圖.txt", "asset");
+                if (format == ClientFilesFormat.Text) Assert.Throws<InvalidDataException>(() => SignList(dir, format));
+                else Assert.NotNull(ClientFilesManifest.LoadAndVerify(SignList(dir, format)).Find("data/地圖.txt"));
             }
         }
 
