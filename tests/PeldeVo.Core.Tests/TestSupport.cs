@@ -99,7 +99,8 @@ namespace PeldeVo.Core.Tests
         public static string WaitForLog(TempDir dir)
         {
             string log = dir.Path("system/game.log");
-            for (int i = 0; i < 300 && !File.Exists(log); i++) Thread.Sleep(100);
+            // The game creates the file before it writes its line, so an empty file is waited out too.
+            for (int i = 0; i < 300 && !(File.Exists(log) && new FileInfo(log).Length > 0); i++) Thread.Sleep(100);
             return File.ReadAllText(log);
         }
     }
