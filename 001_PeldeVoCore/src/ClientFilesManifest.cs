@@ -287,8 +287,7 @@ namespace PeldeVo.Core
         {
             // The list is read once, under the byte cap, and exactly those bytes are verified; a
             // failure throws, so Parse below only sees bytes that verified.
-            byte[] data = SignatureVerifier.ReadBounded(listPath, MaxListBytes);
-            SignatureVerifier.VerifyDetached(data, SignatureVerifier.ReadBounded(signaturePath, SignatureVerifier.MaxSignatureFileBytes), RsaKeyDomain.FileList);
+            byte[] data = SignatureVerifier.VerifyFileDetached(listPath, signaturePath, RsaKeyDomain.FileList, MaxListBytes);
             return Parse(data);
         }
 

@@ -39,8 +39,7 @@ namespace PeldeVo.Core
 
             // The file is read once and exactly those bytes are verified before any setting is
             // parsed; a verification failure propagates as an exception and nothing is parsed.
-            byte[] jsonBytes = SignatureVerifier.ReadBounded(linesJsonPath, MaxManifestBytes);
-            SignatureVerifier.VerifyDetached(jsonBytes, SignatureVerifier.ReadBounded(sigPath, SignatureVerifier.MaxSignatureFileBytes), RsaKeyDomain.Lines);
+            byte[] jsonBytes = SignatureVerifier.VerifyFileDetached(linesJsonPath, sigPath, RsaKeyDomain.Lines, MaxManifestBytes);
             string json = Encoding.UTF8.GetString(jsonBytes);
             return FromJson(json);
         }

@@ -51,13 +51,15 @@ namespace PeldeVo.Core
 
         /// <summary>
         /// Reads the document (at most <paramref name="maxBytes"/>) and its detached signature and
-        /// verifies them with <see cref="VerifyDetached"/>.
+        /// verifies them with <see cref="VerifyDetached"/>. Returns the bytes that verified, so a
+        /// caller parses exactly those and never reads the file a second time.
         /// </summary>
-        public static void VerifyFileDetached(string path, string signaturePath, RsaKeyDomain domain, long maxBytes)
+        public static byte[] VerifyFileDetached(string path, string signaturePath, RsaKeyDomain domain, long maxBytes)
         {
             byte[] data = ReadBounded(path, maxBytes);
             byte[] signature = ReadBounded(signaturePath, MaxSignatureFileBytes);
             VerifyDetached(data, signature, domain);
+            return data;
         }
 
         /// <summary>
