@@ -112,14 +112,14 @@ namespace PeldeVo.Core
                 // pristine signed copy.
                 if (File.Exists(CurrentSigPath))
                 {
-                    SelfCheckResult legacyCheck = LauncherSelfCheck.Inspect(currentExePath, new SelfCheckOptions
+                    SelfCheckResult installedCheck = LauncherSelfCheck.Inspect(currentExePath, new SelfCheckOptions
                     {
                         Domain = RsaKeyDomain.Update,
                         SignaturePath = CurrentSigPath,
                         ExpectedSha256 = entry.Sha256,
                         RequireAuthenticode = options.RequireAuthenticode
                     });
-                    if (legacyCheck.Passed)
+                    if (installedCheck.Passed)
                     {
                         result.NeedsUpdate = false;
                         result.Reason = "installed launcher already matches offered SHA-256 and passes SelfCheck";

@@ -266,10 +266,10 @@ namespace PeldeVo.Core
 
                     if (filterRemotePorts != null)
                     {
-                        int ncRemotePortRaw = Marshal.ReadInt32(row, remotePortOffset);
+                        int remotePortRaw = Marshal.ReadInt32(row, remotePortOffset);
                         // The port is in network byte order in the low 16 bits, so the two bytes
                         // are swapped. For example, raw 0xB507 becomes 0x07B5 = 1973.
-                        int remotePort = ((ncRemotePortRaw & 0xff) << 8) | ((ncRemotePortRaw >> 8) & 0xff);
+                        int remotePort = ((remotePortRaw & 0xff) << 8) | ((remotePortRaw >> 8) & 0xff);
                         if (!filterRemotePorts.Contains(remotePort)) continue;
                     }
 

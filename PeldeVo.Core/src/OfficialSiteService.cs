@@ -574,10 +574,10 @@ namespace PeldeVo.Core
                                 && string.Equals(snap.PromoVideo.ArticleUrl, preferredVideoNews.Url, StringComparison.OrdinalIgnoreCase)))
                         {
                             string detailHtml = await SafeGetStringAsync(client, preferredVideoNews.Url, CancellationToken.None).ConfigureAwait(false);
-                            PromoVideoInfo prebuilt = ParsePromoVideo(detailHtml, preferredVideoNews.Title, preferredVideoNews.Url, preferredVideoNews.Date);
+                            PromoVideoInfo detailPromo = ParsePromoVideo(detailHtml, preferredVideoNews.Title, preferredVideoNews.Url, preferredVideoNews.Date);
                             // A detail-page result replaces the current promo only if it has a
                             // video, or if there was no promo at all.
-                            if (prebuilt != null && (prebuilt.HasVideo || snap.PromoVideo == null)) snap.PromoVideo = prebuilt;
+                            if (detailPromo != null && (detailPromo.HasVideo || snap.PromoVideo == null)) snap.PromoVideo = detailPromo;
                         }
 
                         // At most three https articles are scanned, one at a time, stopping at the

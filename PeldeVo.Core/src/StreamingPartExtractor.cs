@@ -276,7 +276,7 @@ namespace PeldeVo.Core
                 // Bounded read: never trust entry.Length to bound the read loop. A hostile
                 // entry could decompress far more bytes than declared (zip bomb). The bound
                 // is wanted.Size, the manifest's file size.
-                string activeSha256Hex;
+                string actualSha256Hex;
                 using (var sha = FenvotixHash.NewSha256())
                 {
                     using (var src = zipEntry.Open())
@@ -289,13 +289,13 @@ namespace PeldeVo.Core
                     }
                     // sha.Hash is only available after CopyBoundedAndHash has called
                     // TransformFinalBlock.
-                    activeSha256Hex = FenvotixHash.Hex(sha.Hash);
+                    actualSha256Hex = FenvotixHash.Hex(sha.Hash);
                 }
                 // A mismatch throws before the swap, leaving the final target untouched. The
                 // finally block removes the staging file.
-                if (!string.Equals(activeSha256Hex, wanted.Sha256, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(actualSha256Hex, wanted.Sha256, StringComparison.OrdinalIgnoreCase))
                     throw new PartVerificationException(partId, string.Format(CultureInfo.InvariantCulture,
-                        "extracted entry '{0}' failed SHA-256 verification (expected {1}, got {2})", wanted.Path, wanted.Sha256, activeSha256Hex));
+                        "extracted entry '{0}' failed SHA-256 verification (expected {1}, got {2})", wanted.Path, wanted.Sha256, actualSha256Hex));
 
                 // An Mtime of 0 or below counts as unset, and the staging file keeps its own write
                 // time.
@@ -320,7 +320,7 @@ namespace PeldeVo.Core
                     TargetPath = finalTarget,
                     StagingFileName = stagingName,
                     Size = finalInfo.Length,
-                    Sha256 = activeSha256Hex,
+                    Sha256 = actualSha256Hex,
                     MtimeTicks = finalInfo.LastWriteTimeUtc.Ticks,
                     ReplacedExistingFile = replaced,
                 };

@@ -671,9 +671,9 @@ namespace PeldeVo.Core
                     if (!f.StartsWith(workspace.DataDirectory + Path.DirectorySeparatorChar,
                         StringComparison.OrdinalIgnoreCase))
                     {
-                        string base1 = Path.GetFileName(f);
+                        string name = Path.GetFileName(f);
                         UpdateWorkspace.DeleteQuietly(f);
-                        scan.StaleStagingFilesCleaned.Add(base1);
+                        scan.StaleStagingFilesCleaned.Add(name);
                     }
                 }
             }

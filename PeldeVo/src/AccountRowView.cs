@@ -240,8 +240,8 @@ namespace PeldeVo
             string user = (_userBox?.Text ?? "").Trim();
             string pwd = _pwdBox?.Password ?? "";
             int charIdx = _charCombo != null && _charCombo.SelectedIndex >= 0 ? _charCombo.SelectedIndex : 0;
-            // autoLogin holds the auto-reconnect checkbox value; a null IsChecked counts as off.
-            bool autoLogin = _autoReloginChk?.IsChecked ?? false;
+            // A null IsChecked counts as off.
+            bool autoRelogin = _autoReloginChk?.IsChecked ?? false;
             var selectedLine = _lineCombo?.SelectedItem as LineEndpoint;
             string line = selectedLine != null && !string.IsNullOrEmpty(selectedLine.LineId) ? selectedLine.LineId : "line1";
 
@@ -254,7 +254,7 @@ namespace PeldeVo
                 charIdx: charIdx,
                 fenvotixAccount: null,
                 completed: !string.IsNullOrWhiteSpace(user) && !string.IsNullOrEmpty(pwd),
-                autoRelogin: autoLogin
+                autoRelogin: autoRelogin
             );
         }
 

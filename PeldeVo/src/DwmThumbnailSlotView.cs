@@ -54,10 +54,10 @@ namespace PeldeVo
                 Padding = new Thickness(6)
             };
 
-            var stack = new Grid();
-            stack.RowDefinitions.Add(new RowDefinition { Height = new GridLength(24) });
-            stack.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-            stack.RowDefinitions.Add(new RowDefinition { Height = new GridLength(24) });
+            var grid = new Grid();
+            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(24) });
+            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(24) });
 
             // 標題列
             var headerGrid = new Grid();
@@ -81,7 +81,7 @@ namespace PeldeVo
             };
             headerGrid.Children.Add(_lineText);
             Grid.SetRow(headerGrid, 0);
-            stack.Children.Add(headerGrid);
+            grid.Children.Add(headerGrid);
 
             // 預覽區宿主
             ThumbnailHost = new Border
@@ -110,7 +110,7 @@ namespace PeldeVo
             ThumbnailHost.Child = placeholderGrid;
 
             Grid.SetRow(ThumbnailHost, 1);
-            stack.Children.Add(ThumbnailHost);
+            grid.Children.Add(ThumbnailHost);
 
             // 底部狀態與操作
             var footerGrid = new Grid();
@@ -130,9 +130,9 @@ namespace PeldeVo
             footerGrid.Children.Add(focusBtn);
 
             Grid.SetRow(footerGrid, 2);
-            stack.Children.Add(footerGrid);
+            grid.Children.Add(footerGrid);
 
-            RootElement.Child = stack;
+            RootElement.Child = grid;
         }
 
         public void DisposeThumb()
@@ -207,10 +207,10 @@ namespace PeldeVo
                 {
                     try
                     {
-                        var presence = PresentationSource.FromVisual(parentWin);
-                        if (presence?.CompositionTarget != null)
+                        var presentationSource = PresentationSource.FromVisual(parentWin);
+                        if (presentationSource?.CompositionTarget != null)
                         {
-                            Matrix m = presence.CompositionTarget.TransformToDevice;
+                            Matrix m = presentationSource.CompositionTarget.TransformToDevice;
                             // Inset 1 DIP inside the host border, then mapped to parent-window
                             // coordinates and to device pixels. Top-left rounds up and
                             // bottom-right down so the thumbnail stays inside the host. At 150%
