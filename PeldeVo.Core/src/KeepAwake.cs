@@ -32,8 +32,8 @@ namespace PeldeVo.Core
                 // off leaves only ES_CONTINUOUS, which clears the request. The display is never
                 // kept on.
                 uint flags = want
-                    ? unchecked(NormalFlags | ES_SYSTEM_REQUIRED | (awayMode ? ES_AWAYMODE_REQUIRED : 0u))
-                    : unchecked(NormalFlags);
+                    ? NormalFlags | ES_SYSTEM_REQUIRED | (awayMode ? ES_AWAYMODE_REQUIRED : 0u)
+                    : NormalFlags;
                 uint prev = SetThreadExecutionState(flags);
                 _lastFlags = flags;
                 _active = want;

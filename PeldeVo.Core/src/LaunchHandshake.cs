@@ -91,7 +91,7 @@ namespace PeldeVo.Core
             {
                 // Any one of the three events completes the handshake. The ticket is disposed
                 // either way, so it supports a single wait.
-                return WaitHandle.WaitAny(new WaitHandle[] { _readyEvent, _ackEvent, _legacyAckEvent }, timeout) != System.Threading.WaitHandle.WaitTimeout;
+                return WaitHandle.WaitAny(new WaitHandle[] { _readyEvent, _ackEvent, _legacyAckEvent }, timeout) != WaitHandle.WaitTimeout;
             }
             finally 
             {

@@ -172,8 +172,7 @@ namespace PeldeVo.Core
                 throw new SelfUpdateException("failed to download signed launcher update: " + downloadEx.Message, downloadEx);
             }
 
-            SelfUpdateStageReport report = StageBytesAndVerify(offered, signed.Data, signed.Signature);
-            return report;
+            return StageBytesAndVerify(offered, signed.Data, signed.Signature);
         }
 
         /// <summary>

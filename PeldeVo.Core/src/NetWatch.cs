@@ -389,7 +389,7 @@ namespace PeldeVo.Core
         }
 
         /// <summary>透過 HTTPS 端點抓新聞。禁止明文 HTTP。</summary>
-        public static async System.Threading.Tasks.Task<List<NewsItem>> FetchNewsAsync(
+        public static async Task<List<NewsItem>> FetchNewsAsync(
             string httpsUrl, int timeoutMs = 5000)
         {
             // httpsUrl must not be null.
@@ -398,7 +398,7 @@ namespace PeldeVo.Core
 
             // HTTP errors and timeouts from GetStringAsync are not caught here and reach the
             // caller. Only malformed JSON is absorbed, as an empty or partial list.
-            using (var client = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromMilliseconds(timeoutMs) })
+            using (var client = new HttpClient { Timeout = TimeSpan.FromMilliseconds(timeoutMs) })
             {
                 string body = await client.GetStringAsync(httpsUrl);
                 return LoadNewsFromJson(body);

@@ -443,22 +443,22 @@ namespace PeldeVo.Core
                 }
                 // 若 server 有給 json 布林即直接信任（重要！不然 API 的 serverStatus 為空字串時，完全不會覆寫成 true）
                 object nj = Json.Get(root, "serverIsNormal");
-                if (nj is bool) { bool b2 = (bool)nj; finalNormal = b2; }
+                if (nj is bool) finalNormal = (bool)nj;
                 else
                 {
                     nj = Json.Get(root, "server_is_normal");
-                    if (nj is bool) { bool b3 = (bool)nj; finalNormal = b3; }
+                    if (nj is bool) finalNormal = (bool)nj;
                     else
                     {
                         nj = Json.Get(root, "isNormal");
-                        if (nj is bool) { bool b4 = (bool)nj; finalNormal = b4; }
+                        if (nj is bool) finalNormal = (bool)nj;
                     }
                 }
                 // Defaults to connected when the feed omits isConnected, because reaching this
                 // point means the feed parsed with content.
                 bool isConn = true;
                 nj = Json.Get(root, "isConnected");
-                if (nj is bool) { bool ic = (bool)nj; isConn = ic; }
+                if (nj is bool) isConn = (bool)nj;
 
                 return new OfficialSiteSnapshot
                 {

@@ -847,10 +847,6 @@ namespace PeldeVo.Core
             public long MtimeTicks;
 
             public string Sha256;
-
-            public CandidateFile()
-            {
-            }
         }
 
         /// <summary>Reads the strict manifest shape and reports missing fields against the nearest enclosing object, the way the operator sees them.</summary>

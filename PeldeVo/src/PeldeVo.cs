@@ -109,7 +109,7 @@ namespace PeldeVo
                 catch { }
                 try
                 {
-                    _miResolveMonitoredPorts = typeof(PeldeVo.Core.NetWatch).GetMethod(
+                    _miResolveMonitoredPorts = typeof(NetWatch).GetMethod(
                         "ResolveMonitoredPorts",
                         System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static,
                         null,
