@@ -14,7 +14,7 @@ namespace PeldeVo.Core
         public int Version { get; set; } = 1;
         public string Updated { get; set; } = "";
         public string Comment { get; set; } = "";
-        public int MaxClients { get; set; } = 10;
+        public int MaxClients { get; set; } = ClientLimit.DefaultMaxClients;
         public int MaxExtraMs { get; set; } = 60;
         public string WsUrl { get; set; } = "";
         /// <summary>
@@ -91,7 +91,7 @@ namespace PeldeVo.Core
             // MaxClients and MaxExtraMs fall back to 10 and 60 when the parsed value is zero or
             // negative. Version is taken as parsed, with no clamp.
             m.MaxClients = (int)Json.Long(root, "maxClients");
-            if (m.MaxClients <= 0) m.MaxClients = 10;
+            if (m.MaxClients <= 0) m.MaxClients = ClientLimit.DefaultMaxClients;
             m.MaxExtraMs = (int)Json.Long(root, "maxExtraMs");
             if (m.MaxExtraMs <= 0) m.MaxExtraMs = 60;
 
@@ -134,7 +134,7 @@ namespace PeldeVo.Core
                         string epWs = (Json.Str(epObj, "wsUrl") ?? "").Trim();
                         if (!string.IsNullOrEmpty(host))
                         {
-                            var ep = new LineEndpoint(kv.Key, host, port > 0 ? port : 1973, displayName);
+                            var ep = new LineEndpoint(kv.Key, host, port > 0 ? port : LineEndpoint.DefaultGamePort, displayName);
                             ep.WsUrl = epWs;
                             m.Endpoints[kv.Key] = ep;
                         }
@@ -168,7 +168,7 @@ namespace PeldeVo.Core
 
             if (!Endpoints.ContainsKey("line1"))
             {
-                Endpoints["line1"] = new LineEndpoint("line1", "game.game-portal.example", 1973, "港澳台專線（主線路）")
+                Endpoints["line1"] = new LineEndpoint("line1", "game.game-portal.example", LineEndpoint.DefaultGamePort, LineEndpoint.PrimaryLineDisplayName)
                 {
                     WsUrl = "wss://game-portal.example/ws"
                 };
@@ -202,14 +202,14 @@ namespace PeldeVo.Core
         private static LineEndpoint ParseEndpointString(string lineId, string hostAndPort)
         {
             string host = hostAndPort;
-            int port = 1973;
+            int port = LineEndpoint.DefaultGamePort;
             int colon = host.LastIndexOf(':');
             if (colon > 0 && int.TryParse(host.Substring(colon + 1), out var parsedPort))
             {
                 host = host.Substring(0, colon);
                 port = parsedPort;
             }
-            string name = string.Equals(lineId, "line1", StringComparison.OrdinalIgnoreCase) ? "港澳台專線（主線路）" : lineId;
+            string name = string.Equals(lineId, "line1", StringComparison.OrdinalIgnoreCase) ? LineEndpoint.PrimaryLineDisplayName : lineId;
             return new LineEndpoint(lineId, host, port, name);
         }
 
@@ -245,7 +245,7 @@ namespace PeldeVo.Core
         {
             if (!string.IsNullOrEmpty(lineId) && PerPcCaps.TryGetValue(lineId, out var cap) && cap > 0)
                 return cap;
-            return MaxClients <= 0 ? 10 : MaxClients;
+            return MaxClients <= 0 ? ClientLimit.DefaultMaxClients : MaxClients;
         }
 
         /// <summary>

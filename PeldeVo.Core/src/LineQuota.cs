@@ -23,7 +23,7 @@ namespace PeldeVo.Core
         {
             // Without a line id or manifest this reports 10, not 0. The result is never negative.
             if (string.IsNullOrEmpty(lineId) || manifest == null)
-                return 10;
+                return ClientLimit.DefaultMaxClients;
 
             int cap = manifest.GetPerPcCap(lineId);
             int current = usage != null ? usage.GetCount(lineId) : 0;

@@ -56,10 +56,7 @@ namespace PeldeVo.Core
             }
         }
 
-        /// <summary>
-        /// 950 is the same code page as Big5CodePage.
-        /// </summary>
-        public static bool NeedsLocale => CodePage != 950;
+        public static bool NeedsLocale => CodePage != Big5CodePage;
 
         public static bool HasTcFont()
         {

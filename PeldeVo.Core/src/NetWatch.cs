@@ -137,7 +137,7 @@ namespace PeldeVo.Core
                     {
                         string mp = Path.Combine(clientRoot, "lines.json");
                         // lines.json over 64 KiB is ignored rather than read.
-                        if (File.Exists(mp) && new FileInfo(mp).Length <= 65536)
+                        if (File.Exists(mp) && new FileInfo(mp).Length <= LineManifest.MaxManifestBytes)
                         {
                             var m = LineManifest.FromJson(File.ReadAllText(mp, Encoding.UTF8));
                             AddManifestPorts(ports, m);
@@ -221,7 +221,7 @@ namespace PeldeVo.Core
         /// <summary>
         /// 內建監控的對端 port 基線。
         /// </summary>
-        public static readonly int[] DefaultMonitoredPorts = new[] { 1973, 443, 8080, 80 };
+        public static readonly int[] DefaultMonitoredPorts = new[] { LineEndpoint.DefaultGamePort, 443, 8080, 80 };
 
         private static void CollectV4(HashSet<int> set, HashSet<int> filterRemotePorts)
         {

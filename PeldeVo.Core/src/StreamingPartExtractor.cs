@@ -388,8 +388,8 @@ namespace PeldeVo.Core
                         SafePath.Relative(name);
                         // Never allow an archive entry to target the launcher's own protected
                         // data directory.
-                        if (name.StartsWith(".peldevo/", StringComparison.OrdinalIgnoreCase)
-                            || string.Equals(name, ".peldevo", StringComparison.OrdinalIgnoreCase))
+                        if (name.StartsWith(UpdateManifest.DataDirectoryName + "/", StringComparison.OrdinalIgnoreCase)
+                            || string.Equals(name, UpdateManifest.DataDirectoryName, StringComparison.OrdinalIgnoreCase))
                             throw new PartVerificationException(partId, "zip archive entry targets protected data directory '.peldevo': " + name);
                     }
                 }

@@ -279,7 +279,7 @@ namespace PeldeVo.Core
                 // The partId is derived from the archive hash. ValidatePart later rejects any part
                 // whose partId does not match PartIdOf(sha256).
                 string partId = UpdatePart.PartIdOf(sha256);
-                string fileName = partId + ".part.zip";
+                string fileName = partId + UpdatePart.ArchiveSuffix;
                 // Identical content always produces the same file name, so rebuilding an unchanged
                 // chunk overwrites that file with the same bytes.
                 File.WriteAllBytes(Path.Combine(partsOutputDirectory, fileName), archive);
@@ -332,9 +332,8 @@ namespace PeldeVo.Core
                 // Relative paths always use '/' whatever the platform separator is.
                 string relative = fullPath.Substring(rootPrefix.Length).Replace(Path.DirectorySeparatorChar, '/');
                 // This uses the same rule as RejectDataDirectory, so a built manifest never lists
-                // files the validator would refuse. The ".peldevo/" literal has to stay in step
-                // with DataDirectoryName.
-                if (relative.StartsWith(".peldevo/", StringComparison.OrdinalIgnoreCase) || string.Equals(relative, DataDirectoryName, StringComparison.OrdinalIgnoreCase))
+                // files the validator would refuse.
+                if (relative.StartsWith(DataDirectoryName + "/", StringComparison.OrdinalIgnoreCase) || string.Equals(relative, DataDirectoryName, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -538,7 +537,7 @@ namespace PeldeVo.Core
             byte[] data = SignatureVerifier.ReadBounded(path, MaxManifestBytes);
             // The signature file is read with a 768-byte cap, and the manifest with
             // MaxManifestBytes.
-            byte[] signature = SignatureVerifier.ReadBounded(signaturePath, 768L);
+            byte[] signature = SignatureVerifier.ReadBounded(signaturePath, SignatureVerifier.MaxSignatureFileBytes);
             return VerifyAndParse(data, signature);
         }
 
@@ -761,7 +760,7 @@ namespace PeldeVo.Core
                 throw new UpdateManifestException("part " + part.PartId + " has a negative uncompressedSize");
             }
             SafePath.Relative(part.Url);
-            if (!part.Url.EndsWith(".part.zip", StringComparison.Ordinal))
+            if (!part.Url.EndsWith(UpdatePart.ArchiveSuffix, StringComparison.Ordinal))
             {
                 throw new UpdateManifestException("part " + part.PartId + " url must end in '.part.zip': " + part.Url);
             }
@@ -812,7 +811,7 @@ namespace PeldeVo.Core
         private static void RejectDataDirectory(string where, string path)
         {
             // The match ignores case, so ".Peldevo/x" is rejected as well.
-            if (path.StartsWith(".peldevo/", StringComparison.OrdinalIgnoreCase) || string.Equals(path, DataDirectoryName, StringComparison.OrdinalIgnoreCase))
+            if (path.StartsWith(DataDirectoryName + "/", StringComparison.OrdinalIgnoreCase) || string.Equals(path, DataDirectoryName, StringComparison.OrdinalIgnoreCase))
             {
                 throw new UpdateManifestException(where + " may not target the launcher data directory '.peldevo': " + path);
             }

@@ -119,7 +119,7 @@ namespace PeldeVo.Core
         /// <summary>CDN prefix for part objects.</summary>
         public string PartsUrlPrefix = "parts/";
         public int MaxFilesPerPart;
-        public long MaxPartUncompressedBytes = 67108864L; // 64MB
+        public long MaxPartUncompressedBytes = DefaultMaxPartUncompressedBytes;
         /// <summary>
         /// Defaults to CompressionLevel.Optimal, the enum's zero value.
         /// </summary>

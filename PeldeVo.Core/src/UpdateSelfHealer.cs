@@ -685,7 +685,7 @@ namespace PeldeVo.Core
             {
                 return;
             }
-            string suffix = ".part.zip.partial";
+            string suffix = UpdatePart.ArchiveSuffix + UpdateWorkspace.PartialSuffix;
             foreach (string f in Directory.GetFiles(workspace.PartsDirectory))
             {
                 string name = Path.GetFileName(f);

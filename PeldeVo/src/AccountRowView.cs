@@ -148,7 +148,7 @@ namespace PeldeVo
             // This placeholder is a plain string, not a LineEndpoint, so until SetAvailableLines
             // replaces it, PushToSlot saves "line1" and SetAvailableLines finds no previous line
             // to keep.
-            _lineCombo.Items.Add("港澳台專線（主線路）");
+            _lineCombo.Items.Add(LineEndpoint.PrimaryLineDisplayName);
             _lineCombo.SelectedIndex = 0;
             Grid.SetColumn(_lineCombo, 4);
             grid.Children.Add(_lineCombo);
