@@ -279,7 +279,7 @@ namespace PeldeVo.Core
             // launcher folder with non-ASCII characters keeps its paths.
             script.AppendLine("chcp 65001 >NUL");
             script.AppendLine("setlocal EnableExtensions");
-            script.AppendLine("rem PeldeVo 2.0 Phase P2 atomic self-update handoff script");
+            script.AppendLine("rem PeldeVo 2.0 atomic self-update handoff script");
             // EscapeBatchValue strips quotes and doubles percent signs. This keeps each path
             // inside its set "NAME=value" and stops cmd from expanding it.
             script.AppendLine("set \"LIVE_EXE=" + EscapeBatchValue(currentExePath) + "\"");
