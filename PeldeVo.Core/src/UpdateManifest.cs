@@ -534,11 +534,9 @@ namespace PeldeVo.Core
 
         public static UpdateManifest LoadAndVerify(string path, string signaturePath)
         {
-            byte[] data = SignatureVerifier.ReadBounded(path, MaxManifestBytes);
-            // The signature file is read with a 768-byte cap, and the manifest with
-            // MaxManifestBytes.
-            byte[] signature = SignatureVerifier.ReadBounded(signaturePath, SignatureVerifier.MaxSignatureFileBytes);
-            return VerifyAndParse(data, signature);
+            // The manifest is read once under MaxManifestBytes, its signature under the 768-byte
+            // cap, and exactly the bytes that verified are parsed.
+            return Parse(SignatureVerifier.VerifyFileDetached(path, signaturePath, RsaKeyDomain.Update, MaxManifestBytes));
         }
 
         public static void VerifySignature(byte[] data, byte[] signature)
